@@ -22,6 +22,8 @@ namespace BraleTro.Token
 {
     public class TokenHanlde
     {
+        private static readonly Pkcs11InteropFactories Factories = new Pkcs11InteropFactories();
+
         /// <summary>
         /// Runs the companion executable next to this assembly, passes the JSON request as a single
         /// Base64 UTF-8 argument, and returns everything it writes to standard output. Returns null
@@ -89,16 +91,17 @@ namespace BraleTro.Token
         }
 
         /// <summary>
-        /// Resolves a PKCS#11 library name against Environment.SystemDirectory and returns the full
-        /// path; throws ArgumentException when the result leaves that directory. Every direct
-        /// Pkcs11 load in this class goes through here.
+        /// Resolves a PKCS#11 library name against Environment.SystemDirectory (/usr/lib where that
+        /// is empty, as under Mono on Linux) and returns the full path; throws ArgumentException
+        /// when the result leaves that directory. Every direct Pkcs11 load in this class goes
+        /// through here.
         /// </summary>
         private static String GetLibraryPath(String libraryName)
         {
             // The base directory is normalised to end with exactly one separator, so the prefix
             // test below cannot accept a sibling folder whose name merely starts with the system
             // folder's name.
-            String baseDir = Path.GetFullPath(Environment.SystemDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            String baseDir = Path.GetFullPath(string.IsNullOrEmpty(Environment.SystemDirectory) ? "/usr/lib" : Environment.SystemDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             String fullPath = Path.GetFullPath(Path.Combine(baseDir, libraryName));
             // Rejects any library name that resolves outside the system directory, such as one
             // containing ".." or an absolute path; Path.Combine returns the second argument as it
@@ -233,16 +236,16 @@ namespace BraleTro.Token
             List<X509Certificate2> lstCerts = new List<X509Certificate2>();
             try
             {
-                using (Pkcs11 pkcs11 = new Pkcs11(GetLibraryPath(pkcs11Driver), AppType.SingleThreaded))
+                using (IPkcs11Library pkcs11 = Factories.Pkcs11LibraryFactory.LoadPkcs11Library(Factories, GetLibraryPath(pkcs11Driver), AppType.SingleThreaded))
                 {
                     // Display general information about library
-                    Info libInfo = pkcs11.GetInfo();
+                    ILibraryInfo libInfo = pkcs11.GetInfo();
                     Utils.LOG(MethodBase.GetCurrentMethod().Name, "Library: " + pkcs11Driver);
                     // Get list of available slots with a token present
-                    foreach (Slot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
+                    foreach (ISlot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
                     {
                         // Get basic information about a slot such as slot manufacturer, flags, and hardware and firmware version
-                        SlotInfo slotInfo = slot.GetSlotInfo();
+                        ISlotInfo slotInfo = slot.GetSlotInfo();
                         string tokenSerialNumber = slot.GetTokenInfo().SerialNumber;
                         Utils.LOG(MethodBase.GetCurrentMethod().Name, "tokenSerialNumber: " + tokenSerialNumber);
                         // The slot list was already filtered to slots with a token; this flag
@@ -254,22 +257,20 @@ namespace BraleTro.Token
                             // characters; the comparison is case-sensitive.
                             if (string.IsNullOrEmpty(tokenSerial) || (tokenSerialNumber.Trim().Equals(tokenSerial) || tokenSerialNumber.Trim().Replace("\0", string.Empty).Equals(tokenSerial)))
                             {
-                                TokenInfo tokenInfo = slot.GetTokenInfo();
+                                ITokenInfo tokenInfo = slot.GetTokenInfo();
                                 Utils.LOG(MethodBase.GetCurrentMethod().Name, "Token present: " + tokenInfo.SerialNumber);
                                 // Open a session and serte operations on tokens
-                                using (Session session = slot.OpenSession(SessionType.ReadOnly))
+                                using (ISession session = slot.OpenSession(SessionType.ReadOnly))
                                 {
-                                    List<ObjectAttribute> searchTemplate = new List<ObjectAttribute>();
-                                    searchTemplate.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE));
+                                    List<IObjectAttribute> searchTemplate = new List<IObjectAttribute>();
+                                    searchTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE));
                                     // CKA_TOKEN true limits the search to objects stored on the
                                     // token, leaving out session objects.
-                                    searchTemplate.Add(new ObjectAttribute(CKA.CKA_TOKEN, true));
-                                    // FindAllObjects is given the same template; the explicit Init
-                                    // and Final calls bracket the search.
-                                    session.FindObjectsInit(searchTemplate);
-                                    List<ObjectHandle> foundObjects = session.FindAllObjects(searchTemplate);
-                                    session.FindObjectsFinal();
-                                    foreach (ObjectHandle foundObject in foundObjects)
+                                    searchTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true));
+                                    // FindAllObjects runs the whole search, from C_FindObjectsInit
+                                    // to C_FindObjectsFinal.
+                                    List<IObjectHandle> foundObjects = session.FindAllObjects(searchTemplate);
+                                    foreach (IObjectHandle foundObject in foundObjects)
                                     {
                                         // Of the two attributes requested, only the first,
                                         // CKA_VALUE, holds the DER certificate used here.
@@ -752,26 +753,26 @@ namespace BraleTro.Token
 
             try
             {
-                using (Pkcs11 pkcs11 = new Pkcs11(GetLibraryPath(dllPath), AppType.SingleThreaded))
+                using (IPkcs11Library pkcs11 = Factories.Pkcs11LibraryFactory.LoadPkcs11Library(Factories, GetLibraryPath(dllPath), AppType.SingleThreaded))
                 {
                     // Display general information about library
-                    Info libInfo = pkcs11.GetInfo();
+                    ILibraryInfo libInfo = pkcs11.GetInfo();
 
                     Utils.LOG("TokenHanlde.ChangePIN", "Library: " + dllPath);
                     // Get list of available slots with a token present
-                    foreach (Slot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
+                    foreach (ISlot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
                     {
                         // Get basic information about a slot such as slot manufacturer, flags, and hardware and firmware version
-                        SlotInfo slotInfo = slot.GetSlotInfo();
+                        ISlotInfo slotInfo = slot.GetSlotInfo();
                         string tokenSerialNumber = slot.GetTokenInfo().SerialNumber;
                         if (slotInfo.SlotFlags.TokenPresent)
                         {
                             if (string.IsNullOrEmpty(serialNumber) || (tokenSerialNumber.Trim().Equals(serialNumber) || tokenSerialNumber.Trim().Replace("\0", string.Empty).Equals(serialNumber)))
                             {
-                                TokenInfo tokenInfo = slot.GetTokenInfo();
+                                ITokenInfo tokenInfo = slot.GetTokenInfo();
 
                                 // Open a session and resetPIN operations on tokens
-                                using (Session session = slot.OpenSession(SessionType.ReadWrite))
+                                using (ISession session = slot.OpenSession(SessionType.ReadWrite))
                                 {
                                     if ((int)pinType == 0)
                                     {
@@ -842,26 +843,26 @@ namespace BraleTro.Token
 
             try
             {
-                using (Pkcs11 pkcs11 = new Pkcs11(GetLibraryPath(dllPath), AppType.SingleThreaded))
+                using (IPkcs11Library pkcs11 = Factories.Pkcs11LibraryFactory.LoadPkcs11Library(Factories, GetLibraryPath(dllPath), AppType.SingleThreaded))
                 {
                     // Display general information about library
-                    Info libInfo = pkcs11.GetInfo();
+                    ILibraryInfo libInfo = pkcs11.GetInfo();
 
                     Utils.LOG("TokenHanlde.CheckLogin", "Library: " + dllPath);
                     // Get list of available slots with a token present
-                    foreach (Slot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
+                    foreach (ISlot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
                     {
                         // Get basic information about a slot such as slot manufacturer, flags, and hardware and firmware version
-                        SlotInfo slotInfo = slot.GetSlotInfo();
+                        ISlotInfo slotInfo = slot.GetSlotInfo();
                         string tokenSerialNumber = slot.GetTokenInfo().SerialNumber;
                         if (slotInfo.SlotFlags.TokenPresent)
                         {
                             if (string.IsNullOrEmpty(serialNumber) || (tokenSerialNumber.Trim().Equals(serialNumber) || tokenSerialNumber.Trim().Replace("\0", string.Empty).Equals(serialNumber)))
                             {
-                                TokenInfo tokenInfo = slot.GetTokenInfo();
+                                ITokenInfo tokenInfo = slot.GetTokenInfo();
 
                                 // Open a session and resetPIN operations on tokens
-                                using (Session session = slot.OpenSession(SessionType.ReadWrite))
+                                using (ISession session = slot.OpenSession(SessionType.ReadWrite))
                                 {
                                     if ((int)pinType == 0)
                                     {
@@ -1277,26 +1278,26 @@ namespace BraleTro.Token
 
             try
             {
-                using (Pkcs11 pkcs11 = new Pkcs11(GetLibraryPath(dllName), AppType.SingleThreaded))
+                using (IPkcs11Library pkcs11 = Factories.Pkcs11LibraryFactory.LoadPkcs11Library(Factories, GetLibraryPath(dllName), AppType.SingleThreaded))
                 {
                     // Display general information about library
-                    Info libInfo = pkcs11.GetInfo();
+                    ILibraryInfo libInfo = pkcs11.GetInfo();
 
                     Utils.LOG("TokenHanlde.CheckLogin", "Library: " + dllName);
                     // Get list of available slots with a token present
-                    foreach (Slot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
+                    foreach (ISlot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
                     {
                         // Get basic information about a slot such as slot manufacturer, flags, and hardware and firmware version
-                        SlotInfo slotInfo = slot.GetSlotInfo();
+                        ISlotInfo slotInfo = slot.GetSlotInfo();
                         string tokenSerialNumber = slot.GetTokenInfo().SerialNumber;
                         if (slotInfo.SlotFlags.TokenPresent)
                         {
                             if (string.IsNullOrEmpty(tokenSerial) || (tokenSerialNumber.Trim().Equals(tokenSerial) || tokenSerialNumber.Trim().Replace("\0", string.Empty).Equals(tokenSerial)))
                             {
-                                TokenInfo tokenInfo = slot.GetTokenInfo();
+                                ITokenInfo tokenInfo = slot.GetTokenInfo();
 
                                 // Open a session and resetPIN operations on tokens
-                                using (Session session = slot.OpenSession(SessionType.ReadWrite))
+                                using (ISession session = slot.OpenSession(SessionType.ReadWrite))
                                 {
                                     if ((int)pinType == 0)
                                     {
@@ -1365,23 +1366,23 @@ namespace BraleTro.Token
 
             try
             {
-                using (Pkcs11 pkcs11 = new Pkcs11(GetLibraryPath(dllName), AppType.SingleThreaded))
+                using (IPkcs11Library pkcs11 = Factories.Pkcs11LibraryFactory.LoadPkcs11Library(Factories, GetLibraryPath(dllName), AppType.SingleThreaded))
                 {
                     // Display general information about library
-                    Info libInfo = pkcs11.GetInfo();
+                    ILibraryInfo libInfo = pkcs11.GetInfo();
 
                     Utils.LOG("TokenHanlde.CheckLogin", "Library: " + dllName);
                     // Get list of available slots with a token present
-                    foreach (Slot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
+                    foreach (ISlot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
                     {
                         // Get basic information about a slot such as slot manufacturer, flags, and hardware and firmware version
-                        SlotInfo slotInfo = slot.GetSlotInfo();
+                        ISlotInfo slotInfo = slot.GetSlotInfo();
                         string tokenSerialNumber = slot.GetTokenInfo().SerialNumber;
                         if (slotInfo.SlotFlags.TokenPresent)
                         {
                             if (string.IsNullOrEmpty(tokenSerial) || (tokenSerialNumber.Trim().Equals(tokenSerial) || tokenSerialNumber.Trim().Replace("\0", string.Empty).Equals(tokenSerial)))
                             {
-                                TokenInfo tokenInfo = slot.GetTokenInfo();
+                                ITokenInfo tokenInfo = slot.GetTokenInfo();
 
                                 // The checks run in this order and the first flag found set stops
                                 // the method, so at most one warning box is shown.
@@ -1424,17 +1425,17 @@ namespace BraleTro.Token
         {
             try
             {
-                using (Pkcs11 pkcs11 = new Pkcs11(GetLibraryPath(dllName), AppType.SingleThreaded))
+                using (IPkcs11Library pkcs11 = Factories.Pkcs11LibraryFactory.LoadPkcs11Library(Factories, GetLibraryPath(dllName), AppType.SingleThreaded))
                 {
                     // Display general information about library
-                    Info libInfo = pkcs11.GetInfo();
+                    ILibraryInfo libInfo = pkcs11.GetInfo();
 
                     Utils.LOG("TokenHanlde.CheckLogin", "Library: " + dllName);
                     // Get list of available slots with a token present
-                    foreach (Slot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
+                    foreach (ISlot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
                     {
                         // Get basic information about a slot such as slot manufacturer, flags, and hardware and firmware version
-                        SlotInfo slotInfo = slot.GetSlotInfo();
+                        ISlotInfo slotInfo = slot.GetSlotInfo();
                         string tokenSerialNumber = slot.GetTokenInfo().SerialNumber;
                         if (slotInfo.SlotFlags.TokenPresent)
                         {
@@ -1499,35 +1500,33 @@ namespace BraleTro.Token
                 {
                     throw new Exception("Cert Serial null");
                 }
-                using (Pkcs11 pkcs11 = new Pkcs11(GetLibraryPath(pkcs11Driver), AppType.SingleThreaded))
+                using (IPkcs11Library pkcs11 = Factories.Pkcs11LibraryFactory.LoadPkcs11Library(Factories, GetLibraryPath(pkcs11Driver), AppType.SingleThreaded))
                 {
                     // Display general information about library
-                    Info libInfo = pkcs11.GetInfo();
+                    ILibraryInfo libInfo = pkcs11.GetInfo();
                     Utils.LOG(MethodBase.GetCurrentMethod().Name, "Library: " + pkcs11Driver);
                     // Get list of available slots with a token present
-                    foreach (Slot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
+                    foreach (ISlot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
                     {
                         // Get basic information about a slot such as slot manufacturer, flags, and hardware and firmware version
-                        SlotInfo slotInfo = slot.GetSlotInfo();
+                        ISlotInfo slotInfo = slot.GetSlotInfo();
                         string tokenSerialNumber = slot.GetTokenInfo().SerialNumber;
                         Utils.LOG(MethodBase.GetCurrentMethod().Name, "tokenSerialNumber: " + tokenSerialNumber);
                         if (slotInfo.SlotFlags.TokenPresent)
                         {
                             if (string.IsNullOrEmpty(tokenSerial) || (tokenSerialNumber.Trim().Equals(tokenSerial) || tokenSerialNumber.Trim().Replace("\0", string.Empty).Equals(tokenSerial)))
                             {
-                                TokenInfo tokenInfo = slot.GetTokenInfo();
+                                ITokenInfo tokenInfo = slot.GetTokenInfo();
                                 Utils.LOG(MethodBase.GetCurrentMethod().Name, "Token present: " + tokenInfo.SerialNumber);
                                 // Open a session and serte operations on tokens
-                                using (Session session = slot.OpenSession(SessionType.ReadOnly))
+                                using (ISession session = slot.OpenSession(SessionType.ReadOnly))
                                 {
-                                    List<ObjectAttribute> searchTemplate = new List<ObjectAttribute>();
-                                    searchTemplate.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE));
-                                    searchTemplate.Add(new ObjectAttribute(CKA.CKA_TOKEN, true));
-                                    session.FindObjectsInit(searchTemplate);
-                                    List<ObjectHandle> foundObjects = session.FindAllObjects(searchTemplate);
-                                    session.FindObjectsFinal();
+                                    List<IObjectAttribute> searchTemplate = new List<IObjectAttribute>();
+                                    searchTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE));
+                                    searchTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true));
+                                    List<IObjectHandle> foundObjects = session.FindAllObjects(searchTemplate);
 
-                                    foreach (ObjectHandle foundObject in foundObjects)
+                                    foreach (IObjectHandle foundObject in foundObjects)
                                     {
                                         X509Certificate2 x509cert = new X509Certificate2(session.GetAttributeValue(foundObject, new List<CKA>() { CKA.CKA_VALUE, CKA.CKA_ID })[0].GetValueAsByteArray());
                                         // GetSerialNumberString gives hex digits with no
