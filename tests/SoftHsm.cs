@@ -112,12 +112,15 @@ namespace Tests
         {
             return Task.Run(() =>
             {
-                // A dialog that was just answered may still be on the screen for a moment.
+                // A closed prompt of this process stays on the screen (it is not disposed), while the
+                // id of one that is gone may come back for the next prompt.
                 string window = null;
                 for (int i = 0; i < 150 && window == null; i++)
                 {
-                    window = Xdotool("search --onlyvisible --name \"" + title + "\"").Split('\n').FirstOrDefault(w => w.Length > 0 && !Answered.Contains(w));
                     Thread.Sleep(200);
+                    string[] visible = Visible(title);
+                    Answered.IntersectWith(visible);
+                    window = visible.FirstOrDefault(w => !Answered.Contains(w));
                 }
                 Answered.Add(window);
                 Xdotool("windowfocus --sync " + window + (text.Length > 0 ? " type " + text : ""));
@@ -125,6 +128,11 @@ namespace Tests
                 Thread.Sleep(500);
                 Xdotool("key " + key);
             });
+        }
+
+        private static string[] Visible(string title)
+        {
+            return Xdotool("search --onlyvisible --name \"" + title + "\"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         private static string Xdotool(string arguments)

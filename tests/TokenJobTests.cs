@@ -16,8 +16,8 @@ namespace Tests
 {
     public class TokenJobTests : IClassFixture<SoftHsm>
     {
-        private const string PinDialog = "^Nh.*PIN$";
-        private const string Warning = "^C.*nh b.*o$";
+        internal const string PinDialog = "^Nh.*PIN$";
+        internal const string Warning = "^C.*nh b.*o!?$";
         private readonly SoftHsm hsm;
 
         public TokenJobTests(SoftHsm hsm)
@@ -94,7 +94,7 @@ namespace Tests
         [Fact]
         public void MissingArgumentsGiveStatusZero()
         {
-            foreach (int function in new[] { 0, 1, 6, 13, 14, 15, 16, 18 })
+            foreach (int function in new[] { 0, 1, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 18 })
             {
                 Assert.Equal(0, (int)SoftHsm.Handle(function)["code"]);
             }
