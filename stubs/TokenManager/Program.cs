@@ -64,17 +64,13 @@ namespace TokenManager
             {
                 case TK_REQUEST_TYPE.TOKEN_INFO:
                     Require(request.dll_list);
-                    return new TkAnswer()
+                    List<TkInfo> tokens = new List<TkInfo>();
+                    foreach (var token in Tokens(request.dll_list))
                     {
-                        result = "1",
-                        token_info = Tokens(request.dll_list).Select(t => new TkInfo()
-                        {
-                            Driver = t.Key,
-                            Label = t.Value.GetTokenInfo().Label.Trim(),
-                            Manufacturer = t.Value.GetTokenInfo().ManufacturerId.Trim(),
-                            SerialNumber = t.Value.GetTokenInfo().SerialNumber.Trim()
-                        }).ToList()
-                    };
+                        ITokenInfo info = token.Value.GetTokenInfo();
+                        tokens.Add(new TkInfo() { Driver = token.Key, Label = info.Label.Trim(), Manufacturer = info.ManufacturerId.Trim(), SerialNumber = info.SerialNumber.Trim() });
+                    }
+                    return new TkAnswer() { result = "1", token_info = tokens };
                 case TK_REQUEST_TYPE.GENERATE_KEY:
                     Require(request.keyLength, request.dllName, request.serialNumber);
                     return OnToken(request, GenerateKey);
@@ -217,6 +213,7 @@ namespace TokenManager
         private static TkAnswer GenerateCsr(TkRequest request)
         {
             X509Certificate2 cert = new X509Certificate2(Convert.FromBase64String(request.cert));
+            byte[] modulus = Modulus(cert);
             foreach (var token in Tokens(request.dll_list))
             {
                 if (!token.Value.GetTokenInfo().TokenFlags.TokenInitialized)
@@ -225,11 +222,11 @@ namespace TokenManager
                 }
                 using (ISession session = token.Value.OpenSession(SessionType.ReadOnly))
                 {
-                    IObjectHandle publicKey = session.FindAllObjects(Template(CKO.CKO_PUBLIC_KEY, CKA.CKA_MODULUS, Modulus(cert))).FirstOrDefault();
+                    IObjectHandle publicKey = session.FindAllObjects(Template(CKO.CKO_PUBLIC_KEY, CKA.CKA_MODULUS, modulus)).FirstOrDefault();
                     if (publicKey != null)
                     {
                         LoginUser(session);
-                        IObjectHandle privateKey = session.FindAllObjects(Template(CKO.CKO_PRIVATE_KEY, CKA.CKA_MODULUS, Modulus(cert))).First();
+                        IObjectHandle privateKey = session.FindAllObjects(Template(CKO.CKO_PRIVATE_KEY, CKA.CKA_MODULUS, modulus)).First();
                         return new TkAnswer() { result = "1", csr = Csr(session, publicKey, privateKey, X509Name.GetInstance(Asn1Object.FromByteArray(cert.SubjectName.RawData))) };
                     }
                 }
