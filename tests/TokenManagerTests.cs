@@ -124,14 +124,26 @@ namespace Tests
         [Fact]
         public void UnlockTokenSetsTheUserPinWithTheSoPin()
         {
+            // A wrong user PIN sets the token's USER_PIN_COUNT_LOW; the unlock looks at the SO PIN's
+            // flags only. Refused, it would wait on its warning box.
+            Assert.Equal(-1, Login("000000"));
+            Task<JObject> unlock = Task.Run(() => SoftHsm.Handle(8, SoftHsm.Library, hsm.Serial, SoftHsm.SoPin, "222222"));
+            Assert.True(unlock.Wait(30000), "unlockToken refused after a wrong user PIN");
+            Assert.Equal(1, (int)unlock.Result["code"]);
+            Assert.Equal(1, Login("222222"));
+
             Task warning = SoftHsm.Answer(TokenJobTests.Warning, "");
             JObject answer = SoftHsm.Handle(8, SoftHsm.Library, hsm.Serial, "11111111", "222222");
             warning.Wait();
             Assert.Equal(-1, (int)answer["code"]);
             Assert.StartsWith("Authentication error", (string)answer["desc"]);
 
-            Assert.Equal(1, (int)SoftHsm.Handle(8, SoftHsm.Library, hsm.Serial, SoftHsm.SoPin, "222222")["code"]);
-            Assert.Equal(1, Login("222222"));
+            // SoftHSM sets SO_PIN_COUNT_LOW after one wrong SO PIN, until an SO login succeeds.
+            warning = SoftHsm.Answer(TokenJobTests.Warning, "");
+            answer = SoftHsm.Handle(8, SoftHsm.Library, hsm.Serial, SoftHsm.SoPin, "222222");
+            warning.Wait();
+            Assert.Equal("SO PIN incorrect", (string)answer["desc"]);
+            Assert.Equal(1, (int)SoftHsm.Handle(14, SoftHsm.Library, hsm.Serial, SoftHsm.SoPin, "0")["code"]);
         }
 
         [Fact]

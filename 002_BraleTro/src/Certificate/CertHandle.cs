@@ -31,6 +31,7 @@ namespace BraleTro.Certificate
             X509Store certStore = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             certStore.Open(OpenFlags.ReadOnly);
             X509Certificate2Collection certCollection = certStore.Certificates.Find(X509FindType.FindBySerialNumber, serialNumber.ToLower(), false);
+            certStore.Close();
             if (certCollection.Count == 0)
             {
                 Utils.LOG(MethodBase.GetCurrentMethod().Name, "Filter Serial: Nothing Found");

@@ -40,9 +40,11 @@ namespace BraleTro.Signature
                 throw new Exception("Can not parse x509certificate");
             }
             TokenHandle _pkcs11 = new TokenHandle();
-            Pkcs11RsaSignature signature = _pkcs11.GetPkcs11Rsa(pkcs11Driver, userPIN, cert);
-            byte[] signHash = signature.SignHashSHA256(hash);
-            signature.Dispose();
+            byte[] signHash;
+            using (Pkcs11RsaSignature signature = _pkcs11.GetPkcs11Rsa(pkcs11Driver, userPIN, cert))
+            {
+                signHash = signature.SignHashSHA256(hash);
+            }
             if (signHash == null)
             {
                 throw new Exception("Can not calculate signature");

@@ -40,7 +40,7 @@ namespace BraleTro.Token
                     // Called before the child starts, because the child may show its own PIN
                     // prompt and that window should stay in front.
                     ProcessUtils.SetPinDialogAlwaysTop();
-                    Process p = new Process
+                    using (Process p = new Process
                     {
                         StartInfo = new ProcessStartInfo()
                         {
@@ -51,14 +51,16 @@ namespace BraleTro.Token
                             RedirectStandardError = false,
                             CreateNoWindow = true
                         }
-                    };
-                    Utils.LOG("BraleTro.tmp", "Start");
-                    p.Start();
-                    Utils.LOG("BraleTro.tmp", "Started");
-                    // ReadToEnd blocks until the child closes its output, which normally means it
-                    // has exited; standard error is not redirected, so that stream cannot fill and
-                    // stall the child.
-                    result = p.StandardOutput.ReadToEnd();
+                    })
+                    {
+                        Utils.LOG("BraleTro.tmp", "Start");
+                        p.Start();
+                        Utils.LOG("BraleTro.tmp", "Started");
+                        // ReadToEnd blocks until the child closes its output, which normally means it
+                        // has exited; standard error is not redirected, so that stream cannot fill and
+                        // stall the child.
+                        result = p.StandardOutput.ReadToEnd();
+                    }
                     Utils.LOG("BraleTro.output", result);
                 }
                 else
@@ -1386,12 +1388,12 @@ namespace BraleTro.Token
 
                                 // The checks run in this order and the first flag found set stops
                                 // the method, so at most one warning box is shown.
-                                if (tokenInfo.TokenFlags.UserPinCountLow)
+                                if (tokenInfo.TokenFlags.SoPinCountLow)
                                 {
                                     MessageBox.Show("Usb Token đã nhập sai SO PIN nhiều lần! Vui lòng liên hệ quản trị viên để được hỗ trợ!", "Cảnh báo!", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                                     return false;
                                 }
-                                if (tokenInfo.TokenFlags.UserPinFinalTry)
+                                if (tokenInfo.TokenFlags.SoPinFinalTry)
                                 {
                                     MessageBox.Show("Usb Token đã nhập sai SO PIN nhiều lần! Vui lòng liên hệ quản trị viên để được hỗ trợ!", "Cảnh báo!", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                                     return false;
