@@ -46,7 +46,16 @@ namespace Tests
             Directory.CreateDirectory(Folder);
             Run("softhsm2-util", "--init-token --free --label " + label + " --so-pin " + SoPin + " --pin " + UserPin);
             Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.pem -subj /CN=TestCA -days 30");
-            Run("openssl", "req -newkey rsa:2048 -nodes -keyout key.pem -out req.pem -subj \"/CN=Test Signer/O=Test\"");
+            // Mono's certificate store drops the private key of a PFX whose private exponent is
+            // under 256 bytes in DER, as about one OpenSSL key in ten is; SignCms reads the key from
+            // there, so such a key is made again. Byte 274 of the RSAPrivateKey is that length's
+            // first byte: 0x82 (two length bytes follow) for 256 and over.
+            do
+            {
+                Run("openssl", "req -newkey rsa:2048 -nodes -keyout key.pem -out req.pem -subj \"/CN=Test Signer/O=Test\"");
+                Run("openssl", "rsa -in key.pem -traditional -outform DER -out key.der");
+            }
+            while (File.ReadAllBytes(Path.Combine(Folder, "key.der"))[274] != 0x82);
             Run("openssl", "x509 -req -in req.pem -CA ca.pem -CAkey ca.key -CAcreateserial -days 30 -out cert.pem");
             Run("openssl", "x509 -in cert.pem -outform DER -out cert.der");
             Run("softhsm2-util", "--import key.pem --token " + label + " --label key --id 01 --pin " + UserPin);
@@ -110,6 +119,9 @@ namespace Tests
 
         public static Task Answer(string title, string text, string key = "Return")
         {
+            // A prompt answered before may be gone by now, its id taken by the one to come: another
+            // process (the token manager, then this one) reconnects under the same X client ids.
+            Answered.IntersectWith(Visible(title));
             return Task.Run(() =>
             {
                 // A closed prompt of this process stays on the screen (it is not disposed), while the
