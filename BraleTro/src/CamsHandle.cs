@@ -99,7 +99,7 @@ namespace BraleTro
                     result = Cms.Sign(args);
                     break;
                 case FUNCTION_SIGN_HASH: // ky du lieu - dang hash
-                    result = TokenHanlde.SignHash(args);
+                    result = TokenHandle.SignHash(args);
                     break;
                 case FUNCTION_SET_LICENSE: // cau hinh license plugin
                     result = CamsSigner.SetLicenseKey(args);
@@ -116,46 +116,46 @@ namespace BraleTro
                     result = VERSION;
                     break;
                 case FUNCTION_TOKEN_INFO: // lay info cua token
-                    result = TokenHanlde.GetTokenInfo(args);
+                    result = TokenHandle.GetTokenInfo(args);
                     break;
                 case FUNCTION_CERT_INFO: // lay info cua cert
-                    result = TokenHanlde.GetCertInfo(args);
+                    result = TokenHandle.GetCertInfo(args);
                     break;
 
                 // Functions 9 and 12 share one handler.
                 case FUNCTION_GEN_KP: // tao keypair trên token
                 case FUNCTION_GEN_KP1:
-                    result = TokenHanlde.GenKeyPairs(args);
+                    result = TokenHandle.GenKeyPairs(args);
                     break;
                 case FUNCTION_GEN_CSR_WITH_EXIST_PUBKEY: // tao CSR voi key co san
-                    result = TokenHanlde.GenCSRWithExistKey(args);
+                    result = TokenHandle.GenCSRWithExistKey(args);
                     break;
                 case FUNCTION_IMPORT_CERTIFICATE: // import CTS vao token
-                    result = TokenHanlde.ImportCertificate(args);
+                    result = TokenHandle.ImportCertificate(args);
                     break;
                 case FUNCTION_IMPORT_CERTIFICATE_V2: // import CTS vao token (v2)
-                    result = TokenHanlde.ImportCertificatev2(args);
+                    result = TokenHandle.ImportCertificatev2(args);
                     break;
                 case FUNCTION_INIT_TOKEN: // khoi tao token
-                    result = TokenHanlde.InitToken(args);
+                    result = TokenHandle.InitToken(args);
                     break;
                 case FUNCTION_UN_LOCK_TOKEN: // mo khoa token
-                    result = TokenHanlde.UnlockToken(args);
+                    result = TokenHandle.UnlockToken(args);
                     break;
                 case FUNCTION_CHANGE_PIN: // doi PIN
-                    result = TokenHanlde.ChangePIN(args);
+                    result = TokenHandle.ChangePIN(args);
                     break;
                 case FUNCTION_CHECK_LOGIN: // login token kiem tra xac thuc
-                    result = TokenHanlde.CheckLogin(args);
+                    result = TokenHandle.CheckLogin(args);
                     break;
                 case FUNCTION_SIGN_XML: // ky XML
-                    result = TokenHanlde.SignXML(args);
+                    result = TokenHandle.SignXML(args);
                     break;
                 case FUNCTION_SIGN_PDF: // ky PDF
-                    result = TokenHanlde.SignPDF(args);
+                    result = TokenHandle.SignPDF(args);
                     break;
                 case FUNCTION_SIGN_PDF_V2: // ky PDF (v2)
-                    result = TokenHanlde.SignPDFV2(args);
+                    result = TokenHandle.SignPDFV2(args);
                     break;
             }
             

@@ -1,4 +1,4 @@
-// Stand-in for norvovan_cms_token_manager.exe, the maker's token manager that TokenHanlde.Excute runs
+// Stand-in for norvovan_cms_token_manager.exe, the maker's token manager that TokenHandle.Execute runs
 // and that cannot be had: only the requests BraleTro sends, written from its callers. Its one argument
 // is Base64 of the UTF-8 JSON of a TkRequest; it works on the token through Pkcs11Interop, builds
 // PKCS#10 requests with BouncyCastle, and writes Base64 of the UTF-8 JSON answer to standard output.

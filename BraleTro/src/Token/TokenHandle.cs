@@ -20,7 +20,7 @@ using CamsXmlSigLib.Pdf;
 
 namespace BraleTro.Token
 {
-    public class TokenHanlde
+    public class TokenHandle
     {
         private static readonly Pkcs11InteropFactories Factories = new Pkcs11InteropFactories();
 
@@ -30,7 +30,7 @@ namespace BraleTro.Token
         /// when the executable is absent, so callers that Base64-decode the result without a check
         /// end up in their own catch blocks.
         /// </summary>
-        public static String Excute(String myParam)
+        public static String Execute(String myParam)
         {
             try
             {
@@ -65,7 +65,7 @@ namespace BraleTro.Token
                 }
                 else
                 {
-                    Utils.LOG("BraleTro.Excute", "Not found my partner");
+                    Utils.LOG("BraleTro.Execute", "Not found my partner");
                 }
 
 
@@ -125,7 +125,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.GetTokenInfo", ex.Message);
+                Utils.LOG("TokenHandle.GetTokenInfo", ex.Message);
                 return Utils.CreateJsonResult(0, ex.Message, null, null, null);
             }
 
@@ -136,7 +136,7 @@ namespace BraleTro.Token
 
             try
             {
-                String result = Excute(JsonHandle.ConvertObjectToJsonStringIgnoreNull(new TkRequest() { dll_list = dll_list, type = TK_REQUEST_TYPE.TOKEN_INFO.ToString() }));
+                String result = Execute(JsonHandle.ConvertObjectToJsonStringIgnoreNull(new TkRequest() { dll_list = dll_list, type = TK_REQUEST_TYPE.TOKEN_INFO.ToString() }));
                 if (!string.IsNullOrEmpty(result))
                 {
                     // The companion's reply is Base64 of UTF-8 JSON; "result" is the string "1" on
@@ -160,7 +160,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.GetTokenInfo", ex.Message);
+                Utils.LOG("TokenHandle.GetTokenInfo", ex.Message);
                 return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
             }
             // Reached only when the companion returned null or an empty string.
@@ -179,7 +179,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.GetCertInfo", ex.Message);
+                Utils.LOG("TokenHandle.GetCertInfo", ex.Message);
                 return Utils.CreateJsonResult(0, ex.Message, null, null, null);
             }
 
@@ -311,7 +311,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.GenKeyPairs", ex.Message);
+                Utils.LOG("TokenHandle.GenKeyPairs", ex.Message);
                 return Utils.CreateJsonResult(0, ex.Message, null, null, null);
             }
 
@@ -328,7 +328,7 @@ namespace BraleTro.Token
             }
 
             tkRequest.type = TK_REQUEST_TYPE.GENERATE_KEY.ToString();
-            String result = Excute(JsonHandle.ConvertObjectToJsonStringIgnoreNull(tkRequest));
+            String result = Execute(JsonHandle.ConvertObjectToJsonStringIgnoreNull(tkRequest));
 
             try
             {
@@ -355,7 +355,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.GenKeyPairs", ex.Message);
+                Utils.LOG("TokenHandle.GenKeyPairs", ex.Message);
                 return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
             }
         }
@@ -377,7 +377,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.GetCertInfo", ex.Message);
+                Utils.LOG("TokenHandle.GetCertInfo", ex.Message);
                 return Utils.CreateJsonResult(0, ex.Message, null, null, null);
             }
 
@@ -387,7 +387,7 @@ namespace BraleTro.Token
             }
 
             tkRequest.type = TK_REQUEST_TYPE.GENERATE_CSR.ToString();
-            String result = Excute(JsonHandle.ConvertObjectToJsonStringIgnoreNull(tkRequest));
+            String result = Execute(JsonHandle.ConvertObjectToJsonStringIgnoreNull(tkRequest));
             try
             {
                 var jObject = JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(result)));
@@ -405,7 +405,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.GenCSRWithExistKey", ex.Message);
+                Utils.LOG("TokenHandle.GenCSRWithExistKey", ex.Message);
                 return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
             }
         }
@@ -429,7 +429,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.ImportCertificate", ex.Message);
+                Utils.LOG("TokenHandle.ImportCertificate", ex.Message);
                 return Utils.CreateJsonResult(0, ex.Message, null, null, null);
             }
 
@@ -444,7 +444,7 @@ namespace BraleTro.Token
             }
 
             tkRequest.type = TK_REQUEST_TYPE.IMPORT_CERT.ToString();
-            String result = Excute(JsonHandle.ConvertObjectToJsonStringIgnoreNull(tkRequest));
+            String result = Execute(JsonHandle.ConvertObjectToJsonStringIgnoreNull(tkRequest));
             try
             {
                 var jObject = JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(result)));
@@ -466,7 +466,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.ImportCertificate", ex.Message);
+                Utils.LOG("TokenHandle.ImportCertificate", ex.Message);
                 return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
             }
         }
@@ -513,7 +513,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.ImportCertificate", ex.Message);
+                Utils.LOG("TokenHandle.ImportCertificate", ex.Message);
                 return Utils.CreateJsonResult(0, ex.Message, null, null, null);
             }
 
@@ -528,7 +528,7 @@ namespace BraleTro.Token
             }
 
             tkRequest.type = TK_REQUEST_TYPE.IMPORT_CERT.ToString();
-            String result = Excute(JsonHandle.ConvertObjectToJsonStringIgnoreNull(tkRequest));
+            String result = Execute(JsonHandle.ConvertObjectToJsonStringIgnoreNull(tkRequest));
             try
             {
                 var jObject = JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(result)));
@@ -571,7 +571,7 @@ namespace BraleTro.Token
                     }
                     catch (Exception ex)
                     {
-                        Utils.LOG("TokenHanlde.ImportCertificate", ex.Message);
+                        Utils.LOG("TokenHandle.ImportCertificate", ex.Message);
                     }
                     // A failure to parse the bundle is only logged; the import has already
                     // succeeded on the token, so status 1 is still returned, with null data.
@@ -585,7 +585,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.ImportCertificate", ex.Message);
+                Utils.LOG("TokenHandle.ImportCertificate", ex.Message);
                 return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
             }
         }
@@ -609,7 +609,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.InitToken", ex.Message);
+                Utils.LOG("TokenHandle.InitToken", ex.Message);
                 return Utils.CreateJsonResult(0, ex.Message, null, null, null);
             }
 
@@ -626,7 +626,7 @@ namespace BraleTro.Token
             }
 
             tkRequest.type = TK_REQUEST_TYPE.INIT_TOKEN.ToString();
-            String result = Excute(JsonHandle.ConvertObjectToJsonStringIgnoreNull(tkRequest));
+            String result = Execute(JsonHandle.ConvertObjectToJsonStringIgnoreNull(tkRequest));
             try
             {
                 var jObject = JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(result)));
@@ -643,7 +643,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.InitToken", ex.Message);
+                Utils.LOG("TokenHandle.InitToken", ex.Message);
                 return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
             }
         }
@@ -666,7 +666,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.UnlockToken", ex.Message);
+                Utils.LOG("TokenHandle.UnlockToken", ex.Message);
                 return Utils.CreateJsonResult(0, ex.Message, null, null, null);
             }
 
@@ -681,7 +681,7 @@ namespace BraleTro.Token
             }
 
             tkRequest.type = TK_REQUEST_TYPE.UNLOCK_TOKEN.ToString();
-            String result = Excute(JsonHandle.ConvertObjectToJsonStringIgnoreNull(tkRequest));
+            String result = Execute(JsonHandle.ConvertObjectToJsonStringIgnoreNull(tkRequest));
             try
             {
                 var jObject = JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(result)));
@@ -704,7 +704,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.UnlockToken", ex.Message);
+                Utils.LOG("TokenHandle.UnlockToken", ex.Message);
                 return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
             }
         }
@@ -736,20 +736,20 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.ChangePIN", ex.Message);
+                Utils.LOG("TokenHandle.ChangePIN", ex.Message);
                 return Utils.CreateJsonResult(0, ex.Message, null, null, null);
             }
 
             if (string.IsNullOrEmpty(dllPath) || string.IsNullOrEmpty(serialNumber) || string.IsNullOrEmpty(oldPIN) || string.IsNullOrEmpty(newPIN))
             {
-                Utils.LOG("TokenHanlde.ChangePIN", "Parameters invalid");
+                Utils.LOG("TokenHandle.ChangePIN", "Parameters invalid");
                 return Utils.CreateJsonResult(0, "Parameters invalid", null, null, null);
             }
 
             // The equality check is ordinal and case-sensitive.
             if(oldPIN.Equals(newPIN))
             {
-                Utils.LOG("TokenHanlde.ChangePIN", "Parameters invalid. Old pin and new pin is same");
+                Utils.LOG("TokenHandle.ChangePIN", "Parameters invalid. Old pin and new pin is same");
                 return Utils.CreateJsonResult(0, "Parameters invalid. Old pin and new pin is same", null, null, null);
             }
 
@@ -760,7 +760,7 @@ namespace BraleTro.Token
                     // Display general information about library
                     ILibraryInfo libInfo = pkcs11.GetInfo();
 
-                    Utils.LOG("TokenHanlde.ChangePIN", "Library: " + dllPath);
+                    Utils.LOG("TokenHandle.ChangePIN", "Library: " + dllPath);
                     // Get list of available slots with a token present
                     foreach (ISlot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
                     {
@@ -803,7 +803,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.ChangePIN", ex.Message);
+                Utils.LOG("TokenHandle.ChangePIN", ex.Message);
                 return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
             }
             // Reached when no present token matched the serial.
@@ -833,13 +833,13 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.CheckLogin", ex.Message);
+                Utils.LOG("TokenHandle.CheckLogin", ex.Message);
                 return Utils.CreateJsonResult(0, ex.Message, null, null, null);
             }
 
             if (string.IsNullOrEmpty(dllPath) || string.IsNullOrEmpty(serialNumber) || string.IsNullOrEmpty(PIN))
             {
-                Utils.LOG("TokenHanlde.CheckLogin", "Parameters invalid");
+                Utils.LOG("TokenHandle.CheckLogin", "Parameters invalid");
                 return Utils.CreateJsonResult(0, "Parameters invalid", null, null, null);
             }
 
@@ -850,7 +850,7 @@ namespace BraleTro.Token
                     // Display general information about library
                     ILibraryInfo libInfo = pkcs11.GetInfo();
 
-                    Utils.LOG("TokenHanlde.CheckLogin", "Library: " + dllPath);
+                    Utils.LOG("TokenHandle.CheckLogin", "Library: " + dllPath);
                     // Get list of available slots with a token present
                     foreach (ISlot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
                     {
@@ -885,7 +885,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.ChangePIN", ex.Message);
+                Utils.LOG("TokenHandle.ChangePIN", ex.Message);
                 return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
             }
             return Utils.CreateJsonResult(-1, "", null, null, null);
@@ -926,19 +926,19 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.SignHash", ex.Message);
+                Utils.LOG("TokenHandle.SignHash", ex.Message);
                 return Utils.CreateJsonResult(0, ex.Message, null, null, null);
             }
 
             //------------------------------
             try
             {
-                Utils.LOG("TokenHanlde.SignHash", "data: " + dataToHash);
-                Utils.LOG("TokenHanlde.SignHash", "certBase64: " + certbase64);
+                Utils.LOG("TokenHandle.SignHash", "data: " + dataToHash);
+                Utils.LOG("TokenHandle.SignHash", "certBase64: " + certbase64);
                 byte[] dataBytes = StringToByteArray(dataToHash);
 
                 String sig = Cms.SignHash(pkcs11Driver, tokenSerialNumber, certbase64, dataBytes);
-                Utils.LOG("TokenHanlde.SignHash", "sig: " + sig);
+                Utils.LOG("TokenHandle.SignHash", "sig: " + sig);
 
 
                 // The signature is checked against the certificate's public key as SHA-256 PKCS#1
@@ -950,8 +950,8 @@ namespace BraleTro.Token
                 bool result = rsa.VerifyHash(dataBytes, CryptoConfig.MapNameToOID("SHA256"), Convert.FromBase64String(sig));
                 bool result2 = rsa.VerifyHash(dataBytes, Convert.FromBase64String(sig), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
 
-                Utils.LOG("TokenHanlde.SignHash", "result2: " + result.ToString());
-                Utils.LOG("TokenHanlde.SignHash", "result3: " + result2.ToString());
+                Utils.LOG("TokenHandle.SignHash", "result2: " + result.ToString());
+                Utils.LOG("TokenHandle.SignHash", "result3: " + result2.ToString());
 
                 return Utils.CreateJsonResult(1, "Signing successfully!", sig, null, null);
             }
@@ -983,7 +983,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.SignXML", ex.Message);
+                Utils.LOG("TokenHandle.SignXML", ex.Message);
                 return Utils.CreateJsonResult(0, ex.Message, null, null, null);
             }
 
@@ -992,7 +992,7 @@ namespace BraleTro.Token
             {
                 XmlSigner signer = new XmlSigner();
                 byte[] signedXml = signer.Sign(pkcs11Driver, tokenSerialNumber, certbase64, System.Convert.FromBase64String(xmlData));
-                Utils.LOG("TokenHanlde.SignXML", System.Convert.ToBase64String(signedXml));
+                Utils.LOG("TokenHandle.SignXML", System.Convert.ToBase64String(signedXml));
 
                 return Utils.CreateJsonResult(1, "Signing successfully!", System.Convert.ToBase64String(signedXml), null, null);
             }
@@ -1009,7 +1009,7 @@ namespace BraleTro.Token
         /// </summary>
         public static String SignPDF(JArray funcArgs)
         {
-            Utils.LOG("TokenHanlde.SignPDF", "Starting...");
+            Utils.LOG("TokenHandle.SignPDF", "Starting...");
             String pkcs11Driver = null;
             String tokenSerialNumber = null;
             String userPIN = null;
@@ -1030,7 +1030,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.SignPDF", ex.Message);
+                Utils.LOG("TokenHandle.SignPDF", ex.Message);
                 return Utils.CreateJsonResult(0, ex.Message, null, null, null);
             }
             // The last two arguments are optional. If either is missing or unparsable, the
@@ -1046,7 +1046,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.SignPDF.SigLocation", ex.Message);
+                Utils.LOG("TokenHandle.SignPDF.SigLocation", ex.Message);
             }
 
             //------------------------------
@@ -1089,12 +1089,12 @@ namespace BraleTro.Token
                 }
                 catch (Exception ex)
                 {
-                    Utils.LOG("TokenHanlde.SignPDF", "PDF Sign failed. ex: " + ex.Message);
+                    Utils.LOG("TokenHandle.SignPDF", "PDF Sign failed. ex: " + ex.Message);
                     // The PIN-incorrect case is told apart from other failures by the exception
                     // text, and gets status 2 so the caller can ask again.
                     if (ex.Message.Contains("CKR_PIN_INCORRECT"))
                     {
-                        Utils.LOG("TokenHanlde.SignPDF", "PDF Signing failed. ex: " + ex.Message);
+                        Utils.LOG("TokenHandle.SignPDF", "PDF Signing failed. ex: " + ex.Message);
                         return Utils.CreateJsonResult(2, ex.Message, null, null, null);
                     }
                     else
@@ -1104,13 +1104,13 @@ namespace BraleTro.Token
                 }
 
                 string pdf = Convert.ToBase64String(signedPdf);
-                Utils.LOG("TokenHanlde.SignPDF", "PDF Signing successfully. output: " + pdf);
+                Utils.LOG("TokenHandle.SignPDF", "PDF Signing successfully. output: " + pdf);
 
                 return Utils.CreateJsonResult(1, "Signing successfully!", pdf, null, null);
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.SignPDF", "PDF Signing failed. ex: " + ex.Message);
+                Utils.LOG("TokenHandle.SignPDF", "PDF Signing failed. ex: " + ex.Message);
                 return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
             }
         }
@@ -1131,7 +1131,7 @@ namespace BraleTro.Token
          */
         public static String SignPDFV2(JArray funcArgs)
         {
-            Utils.LOG("TokenHanlde.SignPDFV2", "Starting...");
+            Utils.LOG("TokenHandle.SignPDFV2", "Starting...");
             String pkcs11Driver = null;
             String tokenSerialNumber = null;
             String pin = null;
@@ -1152,7 +1152,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.SignPDFV2", ex.Message);
+                Utils.LOG("TokenHandle.SignPDFV2", ex.Message);
                 return Utils.CreateJsonResult(0, ex.Message, null, null, null);
             }
 
@@ -1166,7 +1166,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.SignPDFV2.SigLocation", ex.Message);
+                Utils.LOG("TokenHandle.SignPDFV2.SigLocation", ex.Message);
             }
 
             //------------------------------
@@ -1192,10 +1192,10 @@ namespace BraleTro.Token
                 }
                 catch (Exception ex)
                 {
-                    Utils.LOG("TokenHanlde.SignPDFV2", "PDF Sign failed. ex: " + ex.Message);
+                    Utils.LOG("TokenHandle.SignPDFV2", "PDF Sign failed. ex: " + ex.Message);
                     if (ex.Message.Contains("CKR_PIN_INCORRECT"))
                     {
-                        Utils.LOG("TokenHanlde.SignPDFV2", "PDF Signing failed. ex: " + ex.Message);
+                        Utils.LOG("TokenHandle.SignPDFV2", "PDF Signing failed. ex: " + ex.Message);
                         return Utils.CreateJsonResult(2, ex.Message, null, null, null);
                     }
                     else
@@ -1205,13 +1205,13 @@ namespace BraleTro.Token
                 }
 
                 string pdf = Convert.ToBase64String(signedPdf);
-                Utils.LOG("TokenHanlde.SignPDFV2", "PDF Signing successfully. output: " + pdf);
+                Utils.LOG("TokenHandle.SignPDFV2", "PDF Signing successfully. output: " + pdf);
 
                 return Utils.CreateJsonResult(1, "Signing successfully!", pdf, null, null);
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.SignPDFV2", "PDF Signing failed. ex: " + ex.Message);
+                Utils.LOG("TokenHandle.SignPDFV2", "PDF Signing failed. ex: " + ex.Message);
                 return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
             }
         }
@@ -1285,7 +1285,7 @@ namespace BraleTro.Token
                     // Display general information about library
                     ILibraryInfo libInfo = pkcs11.GetInfo();
 
-                    Utils.LOG("TokenHanlde.CheckLogin", "Library: " + dllName);
+                    Utils.LOG("TokenHandle.CheckLogin", "Library: " + dllName);
                     // Get list of available slots with a token present
                     foreach (ISlot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
                     {
@@ -1320,7 +1320,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.CheckUserPIN", ex.Message);
+                Utils.LOG("TokenHandle.CheckUserPIN", ex.Message);
                 return false;
             }
             return false;
@@ -1362,7 +1362,7 @@ namespace BraleTro.Token
         {
             if (string.IsNullOrEmpty(dllName) || string.IsNullOrEmpty(tokenSerial) || string.IsNullOrEmpty(pin))
             {
-                Utils.LOG("TokenHanlde.CheckLogin", "Parameters invalid");
+                Utils.LOG("TokenHandle.CheckLogin", "Parameters invalid");
                 return false;
             }
 
@@ -1373,7 +1373,7 @@ namespace BraleTro.Token
                     // Display general information about library
                     ILibraryInfo libInfo = pkcs11.GetInfo();
 
-                    Utils.LOG("TokenHanlde.CheckLogin", "Library: " + dllName);
+                    Utils.LOG("TokenHandle.CheckLogin", "Library: " + dllName);
                     // Get list of available slots with a token present
                     foreach (ISlot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
                     {
@@ -1411,7 +1411,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.CheckLogin", ex.Message);
+                Utils.LOG("TokenHandle.CheckLogin", ex.Message);
                 return false;
             }
             return false;
@@ -1432,7 +1432,7 @@ namespace BraleTro.Token
                     // Display general information about library
                     ILibraryInfo libInfo = pkcs11.GetInfo();
 
-                    Utils.LOG("TokenHanlde.CheckLogin", "Library: " + dllName);
+                    Utils.LOG("TokenHandle.CheckLogin", "Library: " + dllName);
                     // Get list of available slots with a token present
                     foreach (ISlot slot in pkcs11.GetSlotList(SlotsType.WithTokenPresent))
                     {
@@ -1459,7 +1459,7 @@ namespace BraleTro.Token
             }
             catch (Exception ex)
             {
-                Utils.LOG("TokenHanlde.CheckLogin", ex.Message);
+                Utils.LOG("TokenHandle.CheckLogin", ex.Message);
             }
             return CHECK_TOKEN.tkLoginFailed;
         }
