@@ -905,23 +905,23 @@ namespace BraleTro.Token
         }
 
         /// <summary>
-        /// Arguments: library, token serial, Base64 DER certificate, hex digest. Signs an existing
+        /// Arguments: library, user PIN, Base64 DER certificate, hex digest. Signs an existing
         /// digest; the data itself is not hashed here.
         /// </summary>
         public static String SignHash(JArray funcArgs)
         {
             String pkcs11Driver = null;
-            String tokenSerialNumber = null;
+            String userPIN = null;
             String certbase64 = null;
-            String dataToHash = null;
+            String hashHex = null;
             try
             {
 
                 List<String> newfuncArgs = Utils.JArrayToArray(funcArgs);
                 pkcs11Driver = newfuncArgs[0];
-                tokenSerialNumber = newfuncArgs[1];
+                userPIN = newfuncArgs[1];
                 certbase64 = newfuncArgs[2];
-                dataToHash = newfuncArgs[3];
+                hashHex = newfuncArgs[3];
 
             }
             catch (Exception ex)
@@ -933,11 +933,11 @@ namespace BraleTro.Token
             //------------------------------
             try
             {
-                Utils.LOG("TokenHandle.SignHash", "data: " + dataToHash);
+                Utils.LOG("TokenHandle.SignHash", "data: " + hashHex);
                 Utils.LOG("TokenHandle.SignHash", "certBase64: " + certbase64);
-                byte[] dataBytes = StringToByteArray(dataToHash);
+                byte[] dataBytes = StringToByteArray(hashHex);
 
-                String sig = Cms.SignHash(pkcs11Driver, tokenSerialNumber, certbase64, dataBytes);
+                String sig = Cms.SignHash(pkcs11Driver, userPIN, certbase64, dataBytes);
                 Utils.LOG("TokenHandle.SignHash", "sig: " + sig);
 
 
@@ -962,13 +962,13 @@ namespace BraleTro.Token
         }
 
         /// <summary>
-        /// Arguments: library, token serial, Base64 certificate, Base64 XML. Returns the signed XML
+        /// Arguments: library, user PIN, Base64 certificate, Base64 XML. Returns the signed XML
         /// as Base64.
         /// </summary>
         public static String SignXML(JArray funcArgs)
         {
             String pkcs11Driver = null;
-            String tokenSerialNumber = null;
+            String userPIN = null;
             String certbase64 = null;
             String xmlData = null;
             try
@@ -976,7 +976,7 @@ namespace BraleTro.Token
 
                 List<String> newfuncArgs = Utils.JArrayToArray(funcArgs);
                 pkcs11Driver = newfuncArgs[0];
-                tokenSerialNumber = newfuncArgs[1];
+                userPIN = newfuncArgs[1];
                 certbase64 = newfuncArgs[2];
                 xmlData = newfuncArgs[3];
 
@@ -991,7 +991,7 @@ namespace BraleTro.Token
             try
             {
                 XmlSigner signer = new XmlSigner();
-                byte[] signedXml = signer.Sign(pkcs11Driver, tokenSerialNumber, certbase64, System.Convert.FromBase64String(xmlData));
+                byte[] signedXml = signer.Sign(pkcs11Driver, userPIN, certbase64, System.Convert.FromBase64String(xmlData));
                 Utils.LOG("TokenHandle.SignXML", System.Convert.ToBase64String(signedXml));
 
                 return Utils.CreateJsonResult(1, "Signing successfully!", System.Convert.ToBase64String(signedXml), null, null);
