@@ -126,12 +126,12 @@ namespace BraleTro.Token
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.GetTokenInfo", ex.Message);
-                return Utils.CreateJsonResult(0, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, ex.Message, null, null, null);
             }
 
             if (string.IsNullOrEmpty(dll_list))
             {
-                return Utils.CreateJsonResult(0, "Dll list null or empty", null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, "Dll list null or empty", null, null, null);
             }
 
             try
@@ -150,21 +150,21 @@ namespace BraleTro.Token
                             // and added to what the companion reports.
                             i.IsSupportSHA2 = Utils.IsSupportSHA256(i.Driver);
                         }
-                        return Utils.CreateJsonResult(1, null, JsonHandle.ConvertObjectToJsonString(tkReps.token_info), null, null);
+                        return Utils.CreateJsonResult((int)TOKEN_RESULT.tkSuccess, null, JsonHandle.ConvertObjectToJsonString(tkReps.token_info), null, null);
                     }
                     else
                     {
-                        return Utils.CreateJsonResult(-1, tkReps.message, null, null, null);
+                        return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, tkReps.message, null, null, null);
                     }
                 }
             }
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.GetTokenInfo", ex.Message);
-                return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, ex.Message, null, null, null);
             }
             // Reached only when the companion returned null or an empty string.
-            return Utils.CreateJsonResult(-1, "Unknown exception", null, null, null);
+            return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, "Unknown exception", null, null, null);
         }
 
         public static String GetCertInfo(JArray funcArgs)
@@ -180,19 +180,19 @@ namespace BraleTro.Token
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.GetCertInfo", ex.Message);
-                return Utils.CreateJsonResult(0, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, ex.Message, null, null, null);
             }
 
             if (string.IsNullOrEmpty(dllName))
             {
-                return Utils.CreateJsonResult(0, "Dll name null or empty", null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, "Dll name null or empty", null, null, null);
             }
 
             // An empty string from the overload below means no certificates were found; it is
             // still wrapped with status 1.
             string resultStr = GetCertInfo(dllName, tokenSerial);
 
-            return Utils.CreateJsonResult(1, null, resultStr, null, null);
+            return Utils.CreateJsonResult((int)TOKEN_RESULT.tkSuccess, null, resultStr, null, null);
         }
 
         /// <summary>
@@ -312,12 +312,12 @@ namespace BraleTro.Token
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.GenKeyPairs", ex.Message);
-                return Utils.CreateJsonResult(0, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, ex.Message, null, null, null);
             }
 
             if (string.IsNullOrEmpty(tkRequest.keyLength) || string.IsNullOrEmpty(tkRequest.dllName) || string.IsNullOrEmpty(tkRequest.serialNumber))
             {
-                return Utils.CreateJsonResult(0, "Parameters invalid", null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, "Parameters invalid", null, null, null);
             }
             // CheckMemory shows its own warning box when memory is full, so the status returned
             // here needs no second prompt.
@@ -340,23 +340,23 @@ namespace BraleTro.Token
                 if (_result.Contains("PKCS#11 method failed. Error code: 49"))
                 {
                     MessageBox.Show("Dung lượng Usb Token đã hết! Vui lòng xoá bớt dữ liệu!", "Cảnh báo!", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    return Utils.CreateJsonResult(-1, "Usb token memory is full", null, null, null);
+                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, "Usb token memory is full", null, null, null);
                 }
                 if (_result.Equals("1"))
                 {
                     var csr = (string)jObject.SelectToken("csr");
-                    return Utils.CreateJsonResult(1, null, Convert.ToBase64String(Encoding.UTF8.GetBytes(csr)), null, null);
+                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkSuccess, null, Convert.ToBase64String(Encoding.UTF8.GetBytes(csr)), null, null);
                 }
                 else
                 {
                     var message = (string)jObject.SelectToken("message");
-                    return Utils.CreateJsonResult(-1, message, null, null, null);
+                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, message, null, null, null);
                 }
             }
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.GenKeyPairs", ex.Message);
-                return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, ex.Message, null, null, null);
             }
         }
 
@@ -378,12 +378,12 @@ namespace BraleTro.Token
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.GetCertInfo", ex.Message);
-                return Utils.CreateJsonResult(0, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, ex.Message, null, null, null);
             }
 
             if (string.IsNullOrEmpty(tkRequest.dll_list) || string.IsNullOrEmpty(tkRequest.cert))
             {
-                return Utils.CreateJsonResult(0, "Parameters invalid", null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, "Parameters invalid", null, null, null);
             }
 
             tkRequest.type = TK_REQUEST_TYPE.GENERATE_CSR.ToString();
@@ -395,18 +395,18 @@ namespace BraleTro.Token
                 if (_result.Equals("1"))
                 {
                     var csr = (string)jObject.SelectToken("csr");
-                    return Utils.CreateJsonResult(1, null, Convert.ToBase64String(Encoding.UTF8.GetBytes(csr)), null, null);
+                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkSuccess, null, Convert.ToBase64String(Encoding.UTF8.GetBytes(csr)), null, null);
                 }
                 else
                 {
                     var message = (string)jObject.SelectToken("message");
-                    return Utils.CreateJsonResult(-1, message, null, null, null);
+                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, message, null, null, null);
                 }
             }
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.GenCSRWithExistKey", ex.Message);
-                return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, ex.Message, null, null, null);
             }
         }
 
@@ -430,12 +430,12 @@ namespace BraleTro.Token
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.ImportCertificate", ex.Message);
-                return Utils.CreateJsonResult(0, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, ex.Message, null, null, null);
             }
 
             if (string.IsNullOrEmpty(tkRequest.dllName) || string.IsNullOrEmpty(tkRequest.serialNumber) || string.IsNullOrEmpty(tkRequest.cert))
             {
-                return Utils.CreateJsonResult(0, "Parameters invalid", null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, "Parameters invalid", null, null, null);
             }
             CHECK_TOKEN checkToken = CheckMemory(tkRequest.dllName, tkRequest.serialNumber);
             if (checkToken != CHECK_TOKEN.tkSuccess)
@@ -452,22 +452,22 @@ namespace BraleTro.Token
                 if (_result.Contains("PKCS#11 method failed. Error code: 49"))
                 {
                     MessageBox.Show("Dung lượng Usb Token đã hết! Vui lòng xoá bớt dữ liệu!", "Cảnh báo!", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    return Utils.CreateJsonResult(-1, "Usb token memory is full", null, null, null);
+                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, "Usb token memory is full", null, null, null);
                 }
                 if (_result.Equals("1"))
                 {
-                    return Utils.CreateJsonResult(1, null, null, null, null);
+                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkSuccess, null, null, null, null);
                 }
                 else
                 {
                     var message = (string)jObject.SelectToken("message");
-                    return Utils.CreateJsonResult(-1, message, null, null, null);
+                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, message, null, null, null);
                 }
             }
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.ImportCertificate", ex.Message);
-                return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, ex.Message, null, null, null);
             }
         }
 
@@ -514,12 +514,12 @@ namespace BraleTro.Token
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.ImportCertificate", ex.Message);
-                return Utils.CreateJsonResult(0, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, ex.Message, null, null, null);
             }
 
             if (string.IsNullOrEmpty(tkRequest.dllName) || string.IsNullOrEmpty(tkRequest.serialNumber) || string.IsNullOrEmpty(tkRequest.cert))
             {
-                return Utils.CreateJsonResult(0, "Parameters invalid", null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, "Parameters invalid", null, null, null);
             }
             CHECK_TOKEN checkToken = CheckMemory(tkRequest.dllName, tkRequest.serialNumber);
             if (checkToken != CHECK_TOKEN.tkSuccess)
@@ -536,7 +536,7 @@ namespace BraleTro.Token
                 if (_result.Contains("PKCS#11 method failed. Error code: 49"))
                 {
                     MessageBox.Show("Dung lượng Usb Token đã hết! Vui lòng xoá bớt dữ liệu!", "Cảnh báo!", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    return Utils.CreateJsonResult(-1, "Usb token memory is full", null, null, null);
+                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, "Usb token memory is full", null, null, null);
                 }
                 if (_result.Equals("1"))
                 {
@@ -575,18 +575,18 @@ namespace BraleTro.Token
                     }
                     // A failure to parse the bundle is only logged; the import has already
                     // succeeded on the token, so status 1 is still returned, with null data.
-                    return Utils.CreateJsonResult(1, null, resultStr, null, null);
+                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkSuccess, null, resultStr, null, null);
                 }
                 else
                 {
                     var message = (string)jObject.SelectToken("message");
-                    return Utils.CreateJsonResult(-1, message, null, null, null);
+                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, message, null, null, null);
                 }
             }
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.ImportCertificate", ex.Message);
-                return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, ex.Message, null, null, null);
             }
         }
 
@@ -610,19 +610,19 @@ namespace BraleTro.Token
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.InitToken", ex.Message);
-                return Utils.CreateJsonResult(0, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, ex.Message, null, null, null);
             }
 
             if (string.IsNullOrEmpty(tkRequest.dllName) || string.IsNullOrEmpty(tkRequest.serialNumber) || string.IsNullOrEmpty(tkRequest.soPIN) || string.IsNullOrEmpty(tkRequest.userPIN))
             {
-                return Utils.CreateJsonResult(0, "Parameters invalid", null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, "Parameters invalid", null, null, null);
             }
 
             // CheckSOPINLow only reads the token flags and does not log in, so a wrong SO PIN is
             // reported by the companion rather than here.
             if (!CheckSOPINLow(tkRequest.dllName, tkRequest.serialNumber, tkRequest.soPIN, TOKEN_PIN.SO))
             {
-                return Utils.CreateJsonResult(-1, "SO PIN incorrect", null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, "SO PIN incorrect", null, null, null);
             }
 
             tkRequest.type = TK_REQUEST_TYPE.INIT_TOKEN.ToString();
@@ -633,18 +633,18 @@ namespace BraleTro.Token
                 var _result = (string)jObject.SelectToken("result");
                 if (_result.Equals("1"))
                 {
-                    return Utils.CreateJsonResult(1, null, null, null, null);
+                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkSuccess, null, null, null, null);
                 }
                 else
                 {
                     var message = (string)jObject.SelectToken("message");
-                    return Utils.CreateJsonResult(-1, message, null, null, null);
+                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, message, null, null, null);
                 }
             }
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.InitToken", ex.Message);
-                return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, ex.Message, null, null, null);
             }
         }
 
@@ -667,17 +667,17 @@ namespace BraleTro.Token
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.UnlockToken", ex.Message);
-                return Utils.CreateJsonResult(0, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, ex.Message, null, null, null);
             }
 
             if (string.IsNullOrEmpty(tkRequest.dllName) || string.IsNullOrEmpty(tkRequest.serialNumber) || string.IsNullOrEmpty(tkRequest.soPIN) || string.IsNullOrEmpty(tkRequest.userPIN))
             {
-                return Utils.CreateJsonResult(0, "Parameters invalid", null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, "Parameters invalid", null, null, null);
             }
 
             if (!CheckSOPINLow(tkRequest.dllName, tkRequest.serialNumber, tkRequest.soPIN, TOKEN_PIN.SO))
             {
-                return Utils.CreateJsonResult(-1, "SO PIN incorrect", null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, "SO PIN incorrect", null, null, null);
             }
 
             tkRequest.type = TK_REQUEST_TYPE.UNLOCK_TOKEN.ToString();
@@ -688,7 +688,7 @@ namespace BraleTro.Token
                 var _result = (string)jObject.SelectToken("result");
                 if (_result.Equals("1"))
                 {
-                    return Utils.CreateJsonResult(1, null, null, null, null);
+                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkSuccess, null, null, null, null);
                 }
                 else
                 {
@@ -699,13 +699,13 @@ namespace BraleTro.Token
                     {
                         MessageBox.Show("SO PIN chưa chính xác", "Cảnh báo!", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     }
-                    return Utils.CreateJsonResult(-1, message, null, null, null);
+                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, message, null, null, null);
                 }
             }
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.UnlockToken", ex.Message);
-                return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, ex.Message, null, null, null);
             }
         }
 
@@ -737,20 +737,20 @@ namespace BraleTro.Token
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.ChangePIN", ex.Message);
-                return Utils.CreateJsonResult(0, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, ex.Message, null, null, null);
             }
 
             if (string.IsNullOrEmpty(dllPath) || string.IsNullOrEmpty(serialNumber) || string.IsNullOrEmpty(oldPIN) || string.IsNullOrEmpty(newPIN))
             {
                 Utils.LOG("TokenHandle.ChangePIN", "Parameters invalid");
-                return Utils.CreateJsonResult(0, "Parameters invalid", null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, "Parameters invalid", null, null, null);
             }
 
             // The equality check is ordinal and case-sensitive.
             if(oldPIN.Equals(newPIN))
             {
                 Utils.LOG("TokenHandle.ChangePIN", "Parameters invalid. Old pin and new pin is same");
-                return Utils.CreateJsonResult(0, "Parameters invalid. Old pin and new pin is same", null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, "Parameters invalid. Old pin and new pin is same", null, null, null);
             }
 
             try
@@ -776,7 +776,7 @@ namespace BraleTro.Token
                                 // Open a session and resetPIN operations on tokens
                                 using (ISession session = slot.OpenSession(SessionType.ReadWrite))
                                 {
-                                    if ((int)pinType == 0)
+                                    if (pinType == TOKEN_PIN.SO)
                                     {
                                         session.Login(CKU.CKU_SO, Encoding.UTF8.GetBytes(oldPIN));
                                         // SetPin applies to the user who is logged in, which is
@@ -794,7 +794,7 @@ namespace BraleTro.Token
                                     // Returns from inside the loop, so further matching tokens are
                                     // never touched; a wrong PIN throws from Login and becomes
                                     // status -1.
-                                    return Utils.CreateJsonResult(1, "", null, null, null);
+                                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkSuccess, "", null, null, null);
                                 }
                             }
                         }
@@ -804,10 +804,10 @@ namespace BraleTro.Token
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.ChangePIN", ex.Message);
-                return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, ex.Message, null, null, null);
             }
             // Reached when no present token matched the serial.
-            return Utils.CreateJsonResult(-1, "", null, null, null);
+            return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, "", null, null, null);
         }
 
         /// <summary>
@@ -834,13 +834,13 @@ namespace BraleTro.Token
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.CheckLogin", ex.Message);
-                return Utils.CreateJsonResult(0, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, ex.Message, null, null, null);
             }
 
             if (string.IsNullOrEmpty(dllPath) || string.IsNullOrEmpty(serialNumber) || string.IsNullOrEmpty(PIN))
             {
                 Utils.LOG("TokenHandle.CheckLogin", "Parameters invalid");
-                return Utils.CreateJsonResult(0, "Parameters invalid", null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, "Parameters invalid", null, null, null);
             }
 
             try
@@ -866,7 +866,7 @@ namespace BraleTro.Token
                                 // Open a session and resetPIN operations on tokens
                                 using (ISession session = slot.OpenSession(SessionType.ReadWrite))
                                 {
-                                    if ((int)pinType == 0)
+                                    if (pinType == TOKEN_PIN.SO)
                                     {
                                         session.Login(CKU.CKU_SO, Encoding.UTF8.GetBytes(PIN));
                                     }
@@ -876,7 +876,7 @@ namespace BraleTro.Token
                                     }
                                     session.Logout();
                                     session.CloseSession();
-                                    return Utils.CreateJsonResult(1, "", null, null, null);
+                                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkSuccess, "", null, null, null);
                                 }
                             }
                         }
@@ -886,9 +886,9 @@ namespace BraleTro.Token
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.ChangePIN", ex.Message);
-                return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, ex.Message, null, null, null);
             }
-            return Utils.CreateJsonResult(-1, "", null, null, null);
+            return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, "", null, null, null);
         }
 
         /// <summary>
@@ -927,7 +927,7 @@ namespace BraleTro.Token
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.SignHash", ex.Message);
-                return Utils.CreateJsonResult(0, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, ex.Message, null, null, null);
             }
 
             //------------------------------
@@ -953,11 +953,11 @@ namespace BraleTro.Token
                 Utils.LOG("TokenHandle.SignHash", "result2: " + result.ToString());
                 Utils.LOG("TokenHandle.SignHash", "result3: " + result2.ToString());
 
-                return Utils.CreateJsonResult(1, "Signing successfully!", sig, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkSuccess, "Signing successfully!", sig, null, null);
             }
             catch (Exception ex)
             {
-                return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, ex.Message, null, null, null);
             }
         }
 
@@ -984,7 +984,7 @@ namespace BraleTro.Token
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.SignXML", ex.Message);
-                return Utils.CreateJsonResult(0, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, ex.Message, null, null, null);
             }
 
             //------------------------------
@@ -994,11 +994,11 @@ namespace BraleTro.Token
                 byte[] signedXml = signer.Sign(pkcs11Driver, userPIN, certbase64, System.Convert.FromBase64String(xmlData));
                 Utils.LOG("TokenHandle.SignXML", System.Convert.ToBase64String(signedXml));
 
-                return Utils.CreateJsonResult(1, "Signing successfully!", System.Convert.ToBase64String(signedXml), null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkSuccess, "Signing successfully!", System.Convert.ToBase64String(signedXml), null, null);
             }
             catch (Exception ex)
             {
-                return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, ex.Message, null, null, null);
             }
         }
 
@@ -1031,7 +1031,7 @@ namespace BraleTro.Token
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.SignPDF", ex.Message);
-                return Utils.CreateJsonResult(0, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, ex.Message, null, null, null);
             }
             // The last two arguments are optional. If either is missing or unparsable, the
             // defaults stay in force (null location, timeout 1); the location is still kept if
@@ -1078,7 +1078,7 @@ namespace BraleTro.Token
                 // An empty or null PIN from the dialog is taken as a cancel.
                 if (string.IsNullOrEmpty(userPIN))
                 {
-                    return Utils.CreateJsonResult(3, "User cancel!", null, null, null);
+                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkUserCancel, "User cancel!", null, null, null);
                 }
                 byte[] signedPdf = null;
                 try
@@ -1095,7 +1095,7 @@ namespace BraleTro.Token
                     if (ex.Message.Contains("CKR_PIN_INCORRECT"))
                     {
                         Utils.LOG("TokenHandle.SignPDF", "PDF Signing failed. ex: " + ex.Message);
-                        return Utils.CreateJsonResult(2, ex.Message, null, null, null);
+                        return Utils.CreateJsonResult((int)TOKEN_RESULT.tkPinInvalid, ex.Message, null, null, null);
                     }
                     else
                     {
@@ -1106,12 +1106,12 @@ namespace BraleTro.Token
                 string pdf = Convert.ToBase64String(signedPdf);
                 Utils.LOG("TokenHandle.SignPDF", "PDF Signing successfully. output: " + pdf);
 
-                return Utils.CreateJsonResult(1, "Signing successfully!", pdf, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkSuccess, "Signing successfully!", pdf, null, null);
             }
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.SignPDF", "PDF Signing failed. ex: " + ex.Message);
-                return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, ex.Message, null, null, null);
             }
         }
 
@@ -1153,7 +1153,7 @@ namespace BraleTro.Token
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.SignPDFV2", ex.Message);
-                return Utils.CreateJsonResult(0, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkInvalidParameters, ex.Message, null, null, null);
             }
 
             try
@@ -1181,7 +1181,7 @@ namespace BraleTro.Token
                 // cancel".
                 if (result != 1)
                 {
-                    return Utils.CreateJsonResult(3, "User cancel!", null, null, null);
+                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkUserCancel, "User cancel!", null, null, null);
                 }
                 byte[] signedPdf = null;
                 try
@@ -1196,7 +1196,7 @@ namespace BraleTro.Token
                     if (ex.Message.Contains("CKR_PIN_INCORRECT"))
                     {
                         Utils.LOG("TokenHandle.SignPDFV2", "PDF Signing failed. ex: " + ex.Message);
-                        return Utils.CreateJsonResult(2, ex.Message, null, null, null);
+                        return Utils.CreateJsonResult((int)TOKEN_RESULT.tkPinInvalid, ex.Message, null, null, null);
                     }
                     else
                     {
@@ -1207,12 +1207,12 @@ namespace BraleTro.Token
                 string pdf = Convert.ToBase64String(signedPdf);
                 Utils.LOG("TokenHandle.SignPDFV2", "PDF Signing successfully. output: " + pdf);
 
-                return Utils.CreateJsonResult(1, "Signing successfully!", pdf, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkSuccess, "Signing successfully!", pdf, null, null);
             }
             catch (Exception ex)
             {
                 Utils.LOG("TokenHandle.SignPDFV2", "PDF Signing failed. ex: " + ex.Message);
-                return Utils.CreateJsonResult(-1, ex.Message, null, null, null);
+                return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, ex.Message, null, null, null);
             }
         }
 
@@ -1301,7 +1301,7 @@ namespace BraleTro.Token
                                 // Open a session and resetPIN operations on tokens
                                 using (ISession session = slot.OpenSession(SessionType.ReadWrite))
                                 {
-                                    if ((int)pinType == 0)
+                                    if (pinType == TOKEN_PIN.SO)
                                     {
                                         session.Login(CKU.CKU_SO, Encoding.UTF8.GetBytes(pin));
                                     }
@@ -1473,19 +1473,19 @@ namespace BraleTro.Token
             switch (tkCheck)
             {
                 case CHECK_TOKEN.tkNotFound:
-                    return Utils.CreateJsonResult(-1, "Usb token not found", null, null, null);
+                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, "Usb token not found", null, null, null);
 
                 case CHECK_TOKEN.tkLoginFailed:
-                    return Utils.CreateJsonResult(-1, "Login failed", null, null, null);
+                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, "Login failed", null, null, null);
 
                 case CHECK_TOKEN.tkSuccess:
-                    return Utils.CreateJsonResult(-1, "Check token successfully", null, null, null);
+                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, "Check token successfully", null, null, null);
 
                 case CHECK_TOKEN.tkTokenFull:
-                    return Utils.CreateJsonResult(-1, "Usb token memory is full", null, null, null);
+                    return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, "Usb token memory is full", null, null, null);
 
             }
-            return Utils.CreateJsonResult(-1, "Error", null, null, null);
+            return Utils.CreateJsonResult((int)TOKEN_RESULT.tkFailed, "Error", null, null, null);
         }
 
         /// <summary>
