@@ -53,8 +53,7 @@ namespace BraleTro.Certificate
                 X509Certificate2Collection x509Certificate2Collection = x509Store.Certificates;
                 if (x509Certificate2Collection.Count > 0)
                 {
-                    Process process;
-                    process = Process.GetCurrentProcess();
+                    Process process = Process.GetCurrentProcess();
 
                     Thread thread = new Thread(() =>
                     {
@@ -63,8 +62,7 @@ namespace BraleTro.Certificate
                         ProcessManager.SetProcessAlwaysTop(process);
                     });
                     thread.Start();
-                    X509Certificate2Collection x509Certificate2Stores = null;
-                    x509Certificate2Stores = X509Certificate2UI.SelectFromCollection(x509Certificate2Collection, "Danh sách chứng thư số", "Chọn chứng thư số của bạn", X509SelectionFlag.SingleSelection);
+                    X509Certificate2Collection x509Certificate2Stores = X509Certificate2UI.SelectFromCollection(x509Certificate2Collection, "Danh sách chứng thư số", "Chọn chứng thư số của bạn", X509SelectionFlag.SingleSelection);
                     if (x509Certificate2Stores.Count == 1)
                     {
                         return x509Certificate2Stores[0];

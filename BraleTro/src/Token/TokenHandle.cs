@@ -86,9 +86,7 @@ namespace BraleTro.Token
         private static String PathName { 
         get
             {
-                String p = "norvovan_cms_token_manager.exe";
-
-                return Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), p).ToString();
+                return Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "norvovan_cms_token_manager.exe");
             }
         }
 
@@ -1072,7 +1070,7 @@ namespace BraleTro.Token
 
 
 
-                PinDialog dialog = new PinDialog() { };
+                PinDialog dialog = new PinDialog();
                 dialog.ShowDialog();
                 userPIN = dialog.pin;
                 // An empty or null PIN from the dialog is taken as a cancel.
@@ -1238,7 +1236,7 @@ namespace BraleTro.Token
                     ProcessManager.SetProcessAlwaysTop(current);
                 });
                 t1.Start();
-                PinDialog dialog = new PinDialog() { };
+                PinDialog dialog = new PinDialog();
                 dialog.ShowDialog();
                 pin = dialog.pin;
                 if (string.IsNullOrEmpty(pin))
